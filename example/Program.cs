@@ -15,7 +15,7 @@ public static class Program
 		GameObject body = BuildBandit2Body();
 		Start(language, body);
 
-		SkinDef[] skins = body.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>().skins;
+		SkinDef[] skins = Skins(body);
 		Console.WriteLine("Bandit2Body skins: " + string.Join(", ", skins.Select(s => s.name)));
 		SkinDef skin = skins.Last();
 		SkinDefParams skinParams = skin.skinDefParams;
@@ -32,14 +32,15 @@ public static class Program
 		Console.WriteLine($"Mesh replacement on {skinParams.meshReplacements[0].renderer.name}: {skinParams.meshReplacements[0].mesh.name}");
 	}
 
-	public static RustyGearsSkinPlugin Start(Language language, params GameObject[] bodyPrefabs)
+	public static void Start(Language language, params GameObject[] bodyPrefabs)
 	{
-		var plugin = new GameObject("BepInEx_Manager").AddComponent<RustyGearsSkinPlugin>();
+		new GameObject("BepInEx_Manager").AddComponent<RustyGearsSkinPlugin>();
 		BodyCatalog.SetBodyPrefabs(bodyPrefabs);
 		BodyCatalog.availability.MakeAvailable();
 		language.LoadStrings();
-		return plugin;
 	}
+
+	public static SkinDef[] Skins(GameObject body) => body.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>().skins;
 
 	// Bandit2Body as the game has it: a ModelLocator whose model holds the skin controller, the renderers and the bones.
 	public static GameObject BuildBandit2Body()

@@ -35,8 +35,6 @@ public class PluginTests
 		return log.ToString();
 	}
 
-	private static SkinDef[] Skins(GameObject body) => body.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>().skins;
-
 	[Fact]
 	public void StartGivesTheMaterialTheGameShader()
 	{
@@ -61,10 +59,10 @@ public class PluginTests
 		unlockable.cachedName = "Rusty";
 		ContentManager.unlockableDefs = new[] { ScriptableObject.CreateInstance<UnlockableDef>(), unlockable };
 		GameObject body = Program.BuildBandit2Body();
-		SkinDef baseSkin = Skins(body)[0];
+		SkinDef baseSkin = Program.Skins(body)[0];
 		Assert.Equal("", StartLogged(body));
 
-		SkinDef[] skins = Skins(body);
+		SkinDef[] skins = Program.Skins(body);
 		Assert.Equal(2, skins.Length);
 		SkinDef skin = skins[1];
 		SkinDefParams skinParams = skin.skinDefParams;
