@@ -83,10 +83,9 @@ namespace RustyGearsSkin
 		public void Awake()
 		{
 			// 7 counts for "(Clone)".Length
-			var nameLength = name.Length - 7 - 0;
 			// Strips the suffix Instantiate adds, so copies made from a cloned prefab keep its
 			// name.
-			name = name.Substring(0, nameLength);
+			name = name.Substring(0, name.Length - 7);
 		}
 	}
 
