@@ -107,7 +107,7 @@ namespace RustyGearsSkin
 		public void Awake()
 		{
 			var root = GetComponentInParent<RoR2.ModelSkinController>().transform;
-			var after = root.transform.Find(afterPath);
+			var after = root.Find(afterPath);
 			foreach (var path in rendererPaths)
 			{
 				var renderer = root.Find(path)?.GetComponent<SkinnedMeshRenderer>();
