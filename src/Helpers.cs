@@ -33,8 +33,8 @@ namespace RustyGearsSkin
 		}
 		public static GameObject WithComponent<T>(this GameObject gameObject, Action<T> modifier = null) where T : Component
 		{
-			T t = gameObject.AddComponent<T>();
-			modifier?.Invoke(t);
+			T component = gameObject.AddComponent<T>();
+			modifier?.Invoke(component);
 			return gameObject;
 		}
 		public static GameObject WithTryComponent<T>(this GameObject gameObject, Action<T> modifier = null) where T : Component
@@ -43,8 +43,8 @@ namespace RustyGearsSkin
 			// never called.
 			if (gameObject && !gameObject.GetComponent<T>())
 			{
-				T t = gameObject.AddComponent<T>();
-				modifier?.Invoke(t);
+				T component = gameObject.AddComponent<T>();
+				modifier?.Invoke(component);
 			}
 			return gameObject;
 		}

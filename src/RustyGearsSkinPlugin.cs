@@ -231,11 +231,11 @@ namespace RustyGearsSkin
 			{
 				// ElementException carries the index of the failing array entry, which is logged
 				// next to the field name.
-				if (e.InnerException is ElementException f)
+				if (e.InnerException is ElementException elementException)
 				{
 					InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
-					InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {f.Index}");
-					InstanceLogger.LogWarning(f.Message);
+					InstanceLogger.LogWarning($"Field causing issue: {e.Message}, element: {elementException.Index}");
+					InstanceLogger.LogWarning(elementException.Message);
 					InstanceLogger.LogError(e.InnerException);
 				}
 				else
